@@ -1,0 +1,7 @@
+namespace Business.Entities
+{  
+    public class GoogleTasksIndex
+    {
+        public TasksRoot t;
+    }
+}
