@@ -7,6 +7,7 @@ using Business.Entities;
 using Business.Entities.Actions;
 using System.Data;
 using System.Diagnostics;
+using CookieCollection = Business.Entities.CookieCollection;
 
 namespace Business.Logic
 {

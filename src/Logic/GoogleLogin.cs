@@ -6,6 +6,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using Business.Entities;
 using System.IO;
+using Cookie = Business.Entities.Cookie;
+using CookieCollection = Business.Entities.CookieCollection;
 
 namespace Business.Logic
 {
