@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using Business.Entities;
 using Business.Logic;
@@ -7,7 +8,7 @@ using Stubs;
 namespace Business.Tests
 {
     /// <summary>
-    /// Each test gets its own Google stand-in, reached as the HTTP proxy.
+    /// Each test gets its own Google stand-in, reached as the HTTP proxy, and its own config folder.
     /// </summary>
     public abstract class GoogleStandInFixture : IDisposable
     {
@@ -20,6 +21,9 @@ namespace Business.Tests
         {
             Google = new GoogleStandIn(Email, Password, domain);
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", Google.Port);
+            Context.ConfigPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(Context.ConfigPath);
+            SyncHistory.Wipe();
         }
 
         protected GoogleApi SignIn()
@@ -32,6 +36,7 @@ namespace Business.Tests
         public void Dispose()
         {
             Google.Dispose();
+            Directory.Delete(Context.ConfigPath, true);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Linq;
 using Business.Entities;
 
 namespace Business.Logic
@@ -45,16 +46,17 @@ namespace Business.Logic
         }
 
         /// <summary>
-        /// Moves the task to the top of another list, or under another parent there.
+        /// Moves the task to another list, under destParentId (the list's id for its top level),
+        /// last there as TaskList.Add puts it in the local model. Without the destination in the
+        /// task's root, it goes first.
         /// </summary>
         public GoogleAction MoveTask(Task task, string sourceListId, string destListId, string destParentId)
         {
-            var action = new GoogleAction("move");
-            action.id = task.GoogleId;
-            action.source_list = sourceListId;
-            action.dest_list = destListId;
-            action.dest_parent = destParentId;
-            return action;
+            Task last = null;
+            TaskList destList = task.ParentList == null || task.ParentList.Root == null ? null : task.ParentList.Root.GetList(destListId);
+            if (destList != null)
+                last = destList.SortedByOrdinal().child_entity.LastOrDefault(t => (t.ParentElementId ?? destListId) == destParentId);
+            return Move(task, sourceListId, destListId, destParentId, last);
         }
 
         /// <summary>
@@ -63,7 +65,16 @@ namespace Business.Logic
         /// </summary>
         public GoogleAction MoveTaskAfter(Task task, Task priorTask, string parentId)
         {
-            GoogleAction action = MoveTask(task, task.ListId, task.ListId, parentId ?? task.ListId);
+            return Move(task, task.ListId, task.ListId, parentId ?? task.ListId, priorTask);
+        }
+
+        private static GoogleAction Move(Task task, string sourceListId, string destListId, string destParentId, Task priorTask)
+        {
+            var action = new GoogleAction("move");
+            action.id = task.GoogleId;
+            action.source_list = sourceListId;
+            action.dest_list = destListId;
+            action.dest_parent = destParentId;
             action.prior_sibling_id = priorTask == null ? null : priorTask.GoogleId;
             return action;
         }
