@@ -8,9 +8,27 @@ using Stubs;
 namespace Business.Tests
 {
     /// <summary>
-    /// Each test gets its own Google stand-in, reached as the HTTP proxy, and its own config folder.
+    /// Each test gets its own config folder, with no sync history loaded.
     /// </summary>
-    public abstract class GoogleStandInFixture : IDisposable
+    public abstract class ConfigFolderFixture : IDisposable
+    {
+        protected ConfigFolderFixture()
+        {
+            Context.ConfigPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(Context.ConfigPath);
+            SyncHistory.Wipe();
+        }
+
+        public virtual void Dispose()
+        {
+            Directory.Delete(Context.ConfigPath, true);
+        }
+    }
+
+    /// <summary>
+    /// Each test also gets its own Google stand-in, reached as the HTTP proxy.
+    /// </summary>
+    public abstract class GoogleStandInFixture : ConfigFolderFixture
     {
         protected const string Email = "ann@example.com";
         protected const string Password = "s3cret";
@@ -21,9 +39,6 @@ namespace Business.Tests
         {
             Google = new GoogleStandIn(Email, Password, domain);
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", Google.Port);
-            Context.ConfigPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(Context.ConfigPath);
-            SyncHistory.Wipe();
         }
 
         protected GoogleApi SignIn()
@@ -33,10 +48,10 @@ namespace Business.Tests
             return new GoogleApi(Context.JsonApi, login.Cookies, null);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             Google.Dispose();
-            Directory.Delete(Context.ConfigPath, true);
+            base.Dispose();
         }
     }
 }

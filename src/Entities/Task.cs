@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
 
@@ -128,14 +129,10 @@ namespace Business.Entities
         /// </summary>
         internal List<Task> GetSiblings()
         {
-            var siblings = new List<Task>();
-            string parentId = ParentElementId;
-            foreach (Task task in ParentList.SortedByOrdinal().child_entity)
-            {
-                if (task.ParentElementId == parentId)
-                    siblings.Add(task);
-            }
-            return siblings;
+            Task parent = ParentTask;
+            var subtaskIds = new HashSet<string>(ParentList.child_entity.Where(t => t.child_id != null).SelectMany(t => t.child_id));
+            return ParentList.SortedByOrdinal().child_entity.FindAll(
+                t => parent == null ? !subtaskIds.Contains(t.id) : Array.IndexOf(parent.child_id, t.id) != -1);
         }
 
         /// <summary>
