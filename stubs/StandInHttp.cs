@@ -142,11 +142,11 @@ namespace Stubs
         }
 
         /// <summary>
-        /// Google's own form: no space after each ';'.
+        /// The usual form: a space after each ';'.
         /// </summary>
         public StandInResponse SetCookie(string name, string value, string domain, string path)
         {
-            HeaderLines.Add("Set-Cookie: " + name + "=" + value + (domain == null ? "" : ";Domain=" + domain) + ";Path=" + path + ";Secure");
+            HeaderLines.Add("Set-Cookie: " + name + "=" + value + (domain == null ? "" : "; Domain=" + domain) + "; Path=" + path + "; Secure");
             return this;
         }
 

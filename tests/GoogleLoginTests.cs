@@ -82,7 +82,7 @@ namespace Business.Tests
         {
             var cookies = new CookieCollection();
 
-            CookieCollection added = cookies.SetCookiesFiltered(new Reply("SID=a=1;Domain=.google.com;Path=/", "GTL=2;Path=/tasks", "CAL=3;Path=/"));
+            CookieCollection added = cookies.SetCookiesFiltered(new Reply("SID=a=1; Domain=.google.com; Path=/", "GTL=2;Path=/tasks", "CAL=3;Path=/"));
 
             Assert.Equal(new[] { "SID", "GTL" }, cookies.ConvertAll(c => c.Name));
             Assert.Equal(new[] { "SID", "GTL" }, added.ConvertAll(c => c.Name));

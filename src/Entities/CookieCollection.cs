@@ -39,7 +39,7 @@ namespace Business.Entities
                 if (i != this.Count - 1)
                     sq += ";";
             }
-            return sq;
+            return sq.TrimEnd(';');
         }
 
         public CookieCollection SetCookiesFiltered(System.Net.WebResponse response)
@@ -112,7 +112,7 @@ namespace Business.Entities
             bool addCookie = true;
             for (int i = 0; i < elements.Length; i++)
             {
-                string elem = elements[i];
+                string elem = elements[i].Trim();
                 if (elem.StartsWith("Path="))
                 {
                     string[] parts = elem.Split('=');

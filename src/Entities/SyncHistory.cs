@@ -90,20 +90,24 @@ namespace Business.Entities
         {
             // File.Create truncates an existing file, so each save fully replaces the previous
             // history.
-            var stream = File.Create(filename);
-            TextWriter writer = new StreamWriter(stream);
-            writer.Write(text);
-            writer.Close();
-            stream.Close();
+            using (var stream = File.Create(filename))
+            {
+                TextWriter writer = new StreamWriter(stream);
+                writer.Write(text);
+                writer.Close();
+                stream.Close();
+            }
         }
 
         private static string LoadFile(string filename)
         {
-            var stream = File.OpenRead(filename);
-            var reader = new StreamReader(stream);
-            var rv = reader.ReadToEnd();
-            stream.Close();
-            return rv;
+            using (var stream = File.OpenRead(filename))
+            {
+                var reader = new StreamReader(stream);
+                var rv = reader.ReadToEnd();
+                stream.Close();
+                return rv;
+            }
         }
 
         /// <summary>
