@@ -112,11 +112,13 @@ namespace Stubs
         }
 
         /// <summary>
-        /// A null category leaves the item's category as it is.
+        /// A null category leaves the item's category as it is. A deleted item can't be saved.
         /// </summary>
         public void UpdateTask(Task oTask, string category)
         {
             var item = (Item)oTask.OutlookTask;
+            if (!Items.Contains(item))
+                throw new InvalidOperationException("The item has been moved or deleted.");
             Write(item, oTask);
             item.TaskId = oTask.id;
             if (category != null)

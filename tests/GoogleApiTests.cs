@@ -142,6 +142,16 @@ namespace Business.Tests
             Assert.All(tasks, t => Assert.True(t.HasGoogleId));
             api.Transactional = false;
             Assert.Equal(tasks.ConvertAll(t => t.id), api.GetAllLists().lists[0].child_entity.ConvertAll(t => t.id));
+
+            api.Transactional = true;
+            for (int i = 0; i < 15; i++)
+                AddTask(api, list, "U" + i);
+            api.UpdateTask(new Task { id = "no-such-task", name = "x" });
+            Assert.Throws<GoogleException>(() => api.CommitTransaction());
+            api.Transaction.action_list.RemoveAt(api.Transaction.action_list.Count - 1);
+            api.CommitTransaction();
+            api.Transactional = false;
+            Assert.Equal(35, api.GetAllLists().lists[0].child_entity.Count);
         }
 
         [Fact]

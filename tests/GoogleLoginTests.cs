@@ -22,6 +22,11 @@ namespace Business.Tests
             string xml = login.ErrorPackage.SerializeToString();
             Assert.Contains("<CheckPointHistory>", xml);
             Assert.Contains("SetSID", xml);
+
+            string gtl = login.Cookies.Find(c => c.Name == "GTL").Value;
+            login.LoginPhase4("https://mail.google.com/tasks/ig?pli=1");
+            Assert.NotEqual(gtl, login.Cookies.Find(c => c.Name == "GTL").Value);
+            Assert.Equal(706, login.ErrorPackage.LastCheckPoint);
         }
 
         [Fact]

@@ -150,11 +150,16 @@ namespace Business.Tests
 
             _outlook.Add("Same", "Work").TaskId = same.TaskId;
             _outlook.Add("Other", "Work").TaskId = differs.TaskId;
+            Thread.Sleep(20);
+            Task sameOnGoogle = _api.GetAllLists().GetListByName("Work").GetTask(same.TaskId);
+            sameOnGoogle.name = "Same v2";
+            _api.UpdateTask(sameOnGoogle);
+            Thread.Sleep(20);
             Sync();
 
-            Assert.Equal(new[] { "Differs", "Other", "Same" }, _outlook.Items.Select(i => i.Subject).OrderBy(n => n));
+            Assert.Equal(new[] { "Differs", "Other", "Same v2" }, _outlook.Items.Select(i => i.Subject).OrderBy(n => n));
             Assert.Equal(3, _outlook.Items.Select(i => i.TaskId).Distinct().Count());
-            Assert.Equal(new[] { "Differs", "Other", "Same" }, GoogleNames("Work").OrderBy(n => n));
+            Assert.Equal(new[] { "Differs", "Other", "Same v2" }, GoogleNames("Work").OrderBy(n => n));
             Assert.Equal(OutlookItem("Other").TaskId, _api.GetAllLists().GetListByName("Work").child_entity.Single(t => t.name == "Other").id);
         }
 

@@ -284,9 +284,17 @@ namespace Business.Logic
 				if (ProgressIndicator != null)
 					ProgressIndicator.NextMinorStep();
 				Trace.WriteLine(" -> Committing transaction (" + actionCount + "/" + actionsTotal + ")");
-				// A failing chunk throws here, leaving the queue in place so later chunks are not
-				// sent.
-				TasksRoot root = PerformRequest(request);
+				// A failing chunk throws here and later chunks are not sent. The chunks already posted
+				// leave the queue first, so a later commit starts with the failed chunk.
+				try
+				{
+					TasksRoot root = PerformRequest(request);
+				}
+				catch
+				{
+					_transaction.action_list.RemoveRange(0, actionCount - request.action_list.Count);
+					throw;
+				}
 			}
 			
 			// The queue is replaced only after every chunk succeeded.
@@ -367,35 +375,41 @@ namespace Business.Logic
 			// store old val for transactional
 			bool prevTransactional = this.Transactional;
 			this.Transactional = false;
-			// download all lists first
-			List<TaskList> lists = new List<TaskList>();
-			List<TaskList> tempLists = new List<TaskList>();
-			foreach (TaskList taskList in root.lists)
+			try
 			{
-				Trace.WriteLine("  Getting list [" + taskList.id + "]");
-				TaskList list = GetList(taskList.GoogleId);
-				lists.Add(list);
-				
-				// don't sync everything, just this one list for debugging 
-				if(!forceGetAll && DisableMultipleLists && SingleListName != list.name && SingleListName != null)
+				// download all lists first
+				List<TaskList> lists = new List<TaskList>();
+				List<TaskList> tempLists = new List<TaskList>();
+				foreach (TaskList taskList in root.lists)
 				{
-					tempLists.Add(list);
-				}
+					Trace.WriteLine("  Getting list [" + taskList.id + "]");
+					TaskList list = GetList(taskList.GoogleId);
+					lists.Add(list);
 				
-				if (ProgressIndicator != null)
-					ProgressIndicator.NextMinorStep();
+					// don't sync everything, just this one list for debugging 
+					if(!forceGetAll && DisableMultipleLists && SingleListName != list.name && SingleListName != null)
+					{
+						tempLists.Add(list);
+					}
+				
+					if (ProgressIndicator != null)
+						ProgressIndicator.NextMinorStep();
+				}
+				// Lists are replaced after the loop so root.lists is not changed while it is being
+				// enumerated.
+				foreach (TaskList taskList in lists)
+				{
+					root.Replace(taskList);
+				}
+				foreach (TaskList taskList in tempLists)
+				{
+					root.lists.Remove(taskList);
+				}
 			}
-			// Lists are replaced after the loop so root.lists is not changed while it is being
-			// enumerated.
-			foreach (TaskList taskList in lists)
+			finally
 			{
-				root.Replace(taskList);
+				this.Transactional = prevTransactional;
 			}
-			foreach (TaskList taskList in tempLists)
-			{
-				root.lists.Remove(taskList);
-			}
-			this.Transactional = prevTransactional;
 		}
 		
 		public TaskList GetList(string id)

@@ -161,7 +161,7 @@ namespace Business.Logic
 
                     nextUrl = this.LoginPhase3(nextUrl, false);
                     this._httpLog = _errorPackage.AddNewHttpLog(nextUrl, this._errorPackage.LastCheckPoint);
-                    if (nextUrl.Contains("SetSID"))
+                    if (nextUrl != null && nextUrl.Contains("SetSID"))
                     {
                         CHECK(291);
                         nextUrl = this.LoginPhase3(nextUrl, false);
@@ -175,7 +175,7 @@ namespace Business.Logic
                 }
 
                 CHECK(212);
-                if (nextUrl.Contains("AccountRecoveryOptionsPrompt"))
+                if (nextUrl != null && nextUrl.Contains("AccountRecoveryOptionsPrompt"))
                 {
                     CHECK(292);
                     throw new AccountsRecoveryPromptException();
@@ -435,6 +435,7 @@ namespace Business.Logic
                 WebHeaderCollection headers = new WebHeaderCollection();
                 headers.Set("Cookie", this._cookies.ToStringFor(url));
 
+                this._httpLog = _errorPackage.AddNewHttpLog(url, this._errorPackage.LastCheckPoint);
                 this._httpLog.CookiesIn = this._cookies.CloneShallow();
 
                 CHECK(703);

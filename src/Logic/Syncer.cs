@@ -61,7 +61,8 @@ namespace Business.Logic
                         {
                             // decision #1, delete
                             LogAction(SyncDirection.GoogleToOutlook, SyncAction.DeleteDuplicate, task1.name, new SyncReason("Task duplicate in outlook - deleting one of the copies"));
-                            _outlook.DeleteTask(task1.OutlookTask);
+                            _outlook.DeleteTask(thisTask.OutlookTask);
+                            thisTask.ParentList.Remove(thisTask);
                         }
                         else
                         {
