@@ -92,6 +92,7 @@ namespace Business.Tests
             Assert.Equal(new[] { "SID", "GTL" }, cookies.ConvertAll(c => c.Name));
             Assert.Equal(new[] { "SID", "GTL" }, added.ConvertAll(c => c.Name));
             Assert.Equal("a=1", cookies[0].Value);
+            Assert.Equal(".google.com", cookies[0].Domain);
             Assert.Equal("mail.google.com", cookies[1].Domain);
             Assert.Equal("/tasks", cookies[1].Path);
 
