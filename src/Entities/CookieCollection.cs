@@ -35,11 +35,11 @@ namespace Business.Entities
                 Cookie c = this[i];
                 if (!c.AppliesFor(url))
                     continue;
-                sq += c.Name + "=" + c.Value;
-                if (i != this.Count - 1)
+                if (sq.Length > 0)
                     sq += ";";
+                sq += c.Name + "=" + c.Value;
             }
-            return sq.TrimEnd(';');
+            return sq;
         }
 
         public CookieCollection SetCookiesFiltered(System.Net.WebResponse response)

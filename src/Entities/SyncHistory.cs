@@ -95,7 +95,6 @@ namespace Business.Entities
                 TextWriter writer = new StreamWriter(stream);
                 writer.Write(text);
                 writer.Close();
-                stream.Close();
             }
         }
 
@@ -105,7 +104,6 @@ namespace Business.Entities
             {
                 var reader = new StreamReader(stream);
                 var rv = reader.ReadToEnd();
-                stream.Close();
                 return rv;
             }
         }
