@@ -179,10 +179,10 @@ namespace Business.Entities
 
         private Cookie GetCookie(string key)
         {
-            foreach (Cookie foo in this)
+            foreach (Cookie cookie in this)
             {
-                if (key == foo.Name)
-                    return foo;
+                if (key == cookie.Name)
+                    return cookie;
             }
             return null;
         }
@@ -190,9 +190,9 @@ namespace Business.Entities
         internal CookieCollection CloneShallow()
         {
             var cc = new CookieCollection();
-            foreach (var foo in this)
+            foreach (var cookie in this)
             {
-                cc.Add(foo);
+                cc.Add(cookie);
             }
             return cc;
         }

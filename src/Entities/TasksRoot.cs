@@ -234,12 +234,11 @@ namespace Business.Entities
         /// </summary>
         public string GetDuplicateListName()
         {
-            // This local shadows the lists field. The field is reached through this.lists.
-            var lists = new List<string>();
+            var upperNames = new List<string>();
             foreach (var l in this.lists) {
-                if (lists.Contains(l.name.ToUpper()))
+                if (upperNames.Contains(l.name.ToUpper()))
                     return l.name;
-                lists.Add(l.name.ToUpper());
+                upperNames.Add(l.name.ToUpper());
             }
             return null;
         }

@@ -54,20 +54,20 @@ namespace Business.Logic
                 {
                     if (encountered.ContainsKey(thisTask.id))
                     {
-                        Task task1 = encountered[thisTask.id];
+                        Task firstCopy = encountered[thisTask.id];
 
                         // duplicates <!!>
-                        if (task1.name == thisTask.name)
+                        if (firstCopy.name == thisTask.name)
                         {
                             // decision #1, delete
-                            LogAction(SyncDirection.GoogleToOutlook, SyncAction.DeleteDuplicate, task1.name, new SyncReason("Task duplicate in outlook - deleting one of the copies"));
+                            LogAction(SyncDirection.GoogleToOutlook, SyncAction.DeleteDuplicate, firstCopy.name, new SyncReason("Task duplicate in outlook - deleting one of the copies"));
                             _outlook.DeleteTask(thisTask.OutlookTask);
                             thisTask.ParentList.Remove(thisTask);
                         }
                         else
                         {
                             // decision #2, uniqify
-                            LogAction(SyncDirection.GoogleToOutlook, SyncAction.UniqifyDuplicate, task1.name, new SyncReason("Task with duplicate ID in outlook - changing ID"));
+                            LogAction(SyncDirection.GoogleToOutlook, SyncAction.UniqifyDuplicate, firstCopy.name, new SyncReason("Task with duplicate ID in outlook - changing ID"));
                             // Same id but a different name: the later task gets a fresh id and is
                             // written back, so the pair no longer collides.
                             thisTask.SetNewId();
@@ -149,12 +149,12 @@ namespace Business.Logic
                 {
                     // note that these two may be null
                     TaskList googleList = googleRoot.GetListByName(outlookList.name);
-                    TaskList googleList2; // get list from outlook task
-                    Task googleTask = googleRoot.FindTask(outlookTask.id, out googleList2);
+                    TaskList foundInGoogleList;
+                    Task googleTask = googleRoot.FindTask(outlookTask.id, out foundInGoogleList);
 
                     if (googleTask != null)
                     {
-                        SyncTask(outlookTask, googleTask, outlookList, googleList, googleList2, googleRoot);
+                        SyncTask(outlookTask, googleTask, outlookList, googleList, foundInGoogleList, googleRoot);
                     }
                     else
                     {
@@ -557,27 +557,27 @@ namespace Business.Logic
             for (int i = 0; i < sgList.child_entity.Count; i++)
             {
                 Task sgListTask = sgList.child_entity[i];
-                Task soListtask = soList.child_entity[i];
+                Task soListTask = soList.child_entity[i];
 
-                bool returnsTrue = sgListTask.id == soListtask.id 
-                    && soListtask.ParentElementId == sgListTask.ParentElementId;
+                bool sameIdAndParent = sgListTask.id == soListTask.id 
+                    && soListTask.ParentElementId == sgListTask.ParentElementId;
 
-                if (sgListTask.id != soListtask.id)
+                if (sgListTask.id != soListTask.id)
                 {
                     // different order, fix
-                    var temp = sgList.GetTask(soList.child_entity[i].id);
+                    var taskToMove = sgList.GetTask(soList.child_entity[i].id);
 
-                    soPriorTask = soListtask.GetPriorTask();
+                    soPriorTask = soListTask.GetPriorTask();
 
-                    string str = string.Format("'{0}', prior id {1} ", temp,
+                    string str = string.Format("'{0}', prior id {1} ", taskToMove,
                         soPriorTask == null ? "null" : soPriorTask.ToString());
 
                     LogAction(SyncDirection.OutlookToGoogle, SyncAction.ReorderTask, str, new SyncReason("Order differ"));
-                    _google.MoveTaskInternally(temp, soPriorTask);
+                    _google.MoveTaskInternally(taskToMove, soPriorTask);
 
                     // simulate change
-                    sgList.child_entity.Remove(temp);
-                    sgList.child_entity.Insert(i, temp);
+                    sgList.child_entity.Remove(taskToMove);
+                    sgList.child_entity.Insert(i, taskToMove);
 
                     // so we need to go through this list again
                     return true;
@@ -585,13 +585,13 @@ namespace Business.Logic
                 else
                 {
                     // same order, but maybe different parent?
-                    if (!returnsTrue)
+                    if (!sameIdAndParent)
                     {
                         // parent differ, fix
-                        sgListTask.ParentList.SetTaskParent(sgListTask, soListtask.ParentElementId);
-                        soPriorTask = soListtask.GetPriorTask();
+                        sgListTask.ParentList.SetTaskParent(sgListTask, soListTask.ParentElementId);
+                        soPriorTask = soListTask.GetPriorTask();
 
-                        string str = string.Format("'{0}', new parent {1}, prior: {2} ", soListtask.id, soListtask.ParentElementId,
+                        string str = string.Format("'{0}', new parent {1}, prior: {2} ", soListTask.id, soListTask.ParentElementId,
                         soPriorTask == null ? "null" : soPriorTask.ToString());
                         LogAction(SyncDirection.OutlookToGoogle, SyncAction.MoveTask, str, new SyncReason("Order differ"));
                         _google.MoveTaskInternally(sgListTask, soPriorTask);
@@ -614,9 +614,9 @@ namespace Business.Logic
                 {
                     // The id check always holds here because GetTask looked the task up by id.
                     // Only the parent comparison decides.
-                    bool returnsTrue = gTask.id == oTask.id && oTask.ParentElementId == gTask.ParentElementId;
+                    bool sameIdAndParent = gTask.id == oTask.id && oTask.ParentElementId == gTask.ParentElementId;
 
-                    if (!returnsTrue)
+                    if (!sameIdAndParent)
                     {
                         // parent differ, fix
                         gTask.ParentList.SetTaskParent(gTask, oTask.ParentElementId);
