@@ -133,7 +133,7 @@ namespace Business.Logic
 		/// Posts always go over https; the body is written here, so the returned request only
 		/// awaits GetResponse.
 		/// </summary>
-		internal static HttpWebRequest GetPostReqest(string url, string postData, WebHeaderCollection additionalHeaders)
+		internal static HttpWebRequest GetPostRequest(string url, string postData, WebHeaderCollection additionalHeaders)
 		{
 			url = url.Replace("http:", "https:");
 
@@ -196,7 +196,7 @@ namespace Business.Logic
 			// Every post carries the header AT: 1 alongside the cookies.
 			headers.Set("AT", "1");
 			
-			HttpWebRequest request = GetPostReqest(url, postData, headers);
+			HttpWebRequest request = GetPostRequest(url, postData, headers);
 
 			using (WebResponse response = request.GetResponse())
 			{

@@ -122,7 +122,7 @@ namespace Business.Logic
 
             CHECK(203);
             this._httpLog = _errorPackage.AddNewHttpLog(url, this._cookies, this._errorPackage.LastCheckPoint);
-            HttpWebRequest request = GoogleApi.GetPostReqest(url, postData, headers);
+            HttpWebRequest request = GoogleApi.GetPostRequest(url, postData, headers);
             CHECK(204);
             LoginResult result = LoginResult.Unknown;
             String redirectUrl = "";
@@ -254,10 +254,10 @@ namespace Business.Logic
 
         private string ProxyTranslate(string url)
         {
-            if (GoogleApi.MailGoogleComHost.Equals("mail.google.com"))
+            if (GoogleApi.MailGoogleComHost.Equals(GoogleApi.MailGoogleComHostDefault))
                 return url;
 
-            string newUrl = url.Replace("mail.google.com", GoogleApi.MailGoogleComHost);
+            string newUrl = url.Replace(GoogleApi.MailGoogleComHostDefault, GoogleApi.MailGoogleComHost);
             if (GoogleApi.DoHttp)
             {
                 newUrl = newUrl.Replace("https:", "http:");
