@@ -109,7 +109,6 @@ namespace Business.Entities
             CookieCollection newCookies = new CookieCollection();
             string[] elements = sq.Split(';');
             Cookie c = null;
-            bool addCookie = true;
             for (int i = 0; i < elements.Length; i++)
             {
                 string elem = elements[i].Trim();
@@ -150,7 +149,7 @@ namespace Business.Entities
                     }
                 }
             }
-            if (addCookie && c != null)
+            if (c != null)
             {
                 this.RemoveKey(c);
                 if (c.Value != "EXPIRED")

@@ -41,8 +41,7 @@ namespace Business.Entities
             {
                 var filename = GetSyncHistoryFullFileName();
                 var json = LoadFile(filename);
-                SyncHistory history = Context.JsonApi.Deserialize<SyncHistory>(json);
-                return history;
+                return Context.JsonApi.Deserialize<SyncHistory>(json);
             }
             // no history file found
             catch(IOException)
@@ -103,8 +102,7 @@ namespace Business.Entities
             using (var stream = File.OpenRead(filename))
             {
                 var reader = new StreamReader(stream);
-                var rv = reader.ReadToEnd();
-                return rv;
+                return reader.ReadToEnd();
             }
         }
 

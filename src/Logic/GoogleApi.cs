@@ -181,8 +181,7 @@ namespace Business.Logic
 				using (var stream = response.GetResponseStream())
 				{
 					var reader = new StreamReader(stream);
-					string rv = reader.ReadToEnd();
-					return rv;
+					return reader.ReadToEnd();
 				}
 			}
 		}
@@ -217,8 +216,7 @@ namespace Business.Logic
 			GoogleRequest request = _requestBuilder.CreateRequest();
 			action.action_id = "1";
 			request.action_list.Add(action);
-			TasksRoot root = PerformRequest(request);
-			return root;
+			return PerformRequest(request);
 		}
 
 
@@ -288,7 +286,7 @@ namespace Business.Logic
 				// leave the queue first, so a later commit starts with the failed chunk.
 				try
 				{
-					TasksRoot root = PerformRequest(request);
+					PerformRequest(request);
 				}
 				catch
 				{

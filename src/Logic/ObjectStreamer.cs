@@ -16,17 +16,13 @@ namespace Business.Logic
             string data = ObjectStreamer.DecryptBase64(base64data, ObjectStreamer.EncKey);
 
             XmlSerializer xsSubmit = new XmlSerializer(typeof(T));
-            T obj = (T)xsSubmit.Deserialize(new StringReader(data));
-
-            return obj;
+            return (T)xsSubmit.Deserialize(new StringReader(data));
         }
 
         public static string ObjectToString(object obj)
         {
             string xml = ObjectToXml(obj);
-            string enc = ObjectStreamer.EncryptBase64(xml, ObjectStreamer.EncKey);
-
-            return enc;
+            return ObjectStreamer.EncryptBase64(xml, ObjectStreamer.EncKey);
         }
 
         public static string ObjectToXml(object obj)
@@ -51,16 +47,14 @@ namespace Business.Logic
             byte[] btData = System.Text.Encoding.UTF8.GetBytes(data);
 
             ICryptoTransform ct = rj.CreateEncryptor(btKey, btIV);
-            MemoryStream ms = new MemoryStream((int)(data.Length * 5));
+            MemoryStream ms = new MemoryStream(data.Length * 5);
             CryptoStream cs = new CryptoStream(ms, ct, CryptoStreamMode.Write);
             cs.Write(btData, 0, btData.Length);
             cs.Close();
 
             byte[] encrypted = ms.ToArray();
             ms.Dispose();
-            string base64data = System.Convert.ToBase64String(encrypted);
-
-            return base64data;
+            return System.Convert.ToBase64String(encrypted);
         }
 
         public static string DecryptBase64(string data, string key)
@@ -72,17 +66,15 @@ namespace Business.Logic
             byte[] btData = System.Convert.FromBase64String(data);
 
             ICryptoTransform ct = rj.CreateDecryptor(btKey, btIV);
-            MemoryStream ms = new MemoryStream((int)(data.Length * 5));
+            MemoryStream ms = new MemoryStream(data.Length * 5);
             ms.Write(btData, 0, btData.Length);
             ms.Seek(0, SeekOrigin.Begin);
-            byte[] decrypted = new byte[(int)(data.Length * 5)];
+            byte[] decrypted = new byte[data.Length * 5];
             CryptoStream cs = new CryptoStream(ms, ct, CryptoStreamMode.Read);
             int dataRead = cs.Read(decrypted, 0, decrypted.Length);
             cs.Close();
             ms.Dispose();
-            string raw = System.Text.Encoding.UTF8.GetString(decrypted, 0, dataRead);
-
-            return raw;
+            return System.Text.Encoding.UTF8.GetString(decrypted, 0, dataRead);
         }
     }
 }

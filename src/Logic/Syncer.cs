@@ -215,14 +215,11 @@ namespace Business.Logic
                 Task oTask = pair.Key;
                 Task gTask = pair.Value;
 
-                // The Google id is recorded before the Outlook task takes it, because SetNewId
-                // changes the Outlook side.
-                string oldGuid = gTask.id;
                 oTask.SetNewId(gTask.id);
                 oTask.ParentList.id = gTask.ListId;
                 oTask.ListId = gTask.ListId;
 
-                Trace.WriteLine("  O: Storing new ID: " + oldGuid);
+                Trace.WriteLine("  O: Storing new ID: " + gTask.id);
                 _outlook.SetGoogleId(oTask, true);
 
                 // The parent is rewritten so its stored reference to this child carries the new

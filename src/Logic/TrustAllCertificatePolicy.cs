@@ -1,4 +1,4 @@
-using System.Net;using System.Collections.Generic;
+using System.Net;
 using System.Security.Cryptography.X509Certificates;
 
 namespace Business.Logic
